@@ -1,0 +1,15 @@
+using ProtocolHelper.DataFieldTypes;
+
+namespace MSP430BSL
+{
+    public class EraseAppMessage : MessageQueryBase
+    {
+        public EraseAppMessage()
+            : base(0x15)
+        {
+            // The command byte goes at index 2, after the start byte and length field, with no
+            // other payload.
+            FieldList.Insert(2, new ByteDataField(0x15));
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using ProtocolHelper.DataFieldTypes;
+
+namespace MSP430BSL
+{
+    public class GenericResponse : MessageResponseBase
+    {
+        readonly ByteDataField _indicator = new ByteDataField();
+        readonly ByteDataField _message = new ByteDataField();
+
+        public GenericResponse()
+        {
+            // Both inserts at index 2 give the order start, length, indicator, message code, CRC.
+            FieldList.Insert(2, _message);
+            FieldList.Insert(2, _indicator);
+        }
+
+        public byte Indicator { get { return _indicator.Value; } }
+        public byte MessageCode { get { return _message.Value; } }
+    }
+}
