@@ -181,7 +181,8 @@ namespace MSP430BSL
                 {
                 }
 
-            PopulatePath(openFileDialog.FileName);
+            if (dialogResult == true)
+                PopulatePath(openFileDialog.FileName);
         }
 
         private void PopulatePath(string dialogPath)
@@ -252,7 +253,8 @@ namespace MSP430BSL
             _message = message;
             // Up to 3 tries, 2000 ms apart. LogLastError drops the transport between tries so that
             // the port is reopened.
-            RetryHelper.RetryOnException<Exception>(Send, LogLastError, 3, 2000);
+            if (message.NeedsWrite())
+                RetryHelper.RetryOnException<Exception>(Send, LogLastError, 3, 2000);
             // A short pause between blocks before the next write.
             Thread.Sleep(10);
             // The address advances by the data sent, so blocks within one address section are
@@ -344,6 +346,7 @@ namespace MSP430BSL
         {
             _portName = (string) portName;
             ResetDevice();
+            Transport = null;
         }
 
         private void WorkerOnRunWorkerCompleted(object sender,
@@ -374,6 +377,7 @@ namespace MSP430BSL
             }
             _worker.Dispose();
             _worker = null;
+            new ResultDialog { OutputMessage = _lastOperationResult }.ShowDialog();
         }
 
         private string[] GetBytesFromFileAsStrings(string filePath)
