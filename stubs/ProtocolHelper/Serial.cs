@@ -28,7 +28,6 @@ namespace ProtocolHelper.Serial
     {
         SerialPortParameters Parameters { get; }
         byte[] SendAndReceive(byte[] query, ReadCriteria criteria, int readTimeout);
-        void Close();
     }
 
     /// <summary>
