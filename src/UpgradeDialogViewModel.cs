@@ -183,6 +183,8 @@ namespace MSP430BSL
 
             if (dialogResult == true)
                 PopulatePath(openFileDialog.FileName);
+            if (regKey != null)
+                regKey.Close();
         }
 
         private void PopulatePath(string dialogPath)
@@ -382,20 +384,22 @@ namespace MSP430BSL
 
         private string[] GetBytesFromFileAsStrings(string filePath)
         {
-            var file = new System.IO.StreamReader(filePath);
-            string fileText = file.ReadToEnd();
-            // The file must begin with an address line, which also guarantees that the first data
-            // gets a start address.
-            if (!fileText.StartsWith("@"))
+            using (var file = new System.IO.StreamReader(filePath))
             {
-                throw new Exception("Bad file input");
+                string fileText = file.ReadToEnd();
+                // The file must begin with an address line, which also guarantees that the first data
+                // gets a start address.
+                if (!fileText.StartsWith("@"))
+                {
+                    throw new Exception("Bad file input");
+                }
+                // Line breaks and double spaces become single spaces, and each token is an address
+                // line, a hex byte, or "q". Longer runs of spaces still leave empty tokens, which are
+                // skipped later.
+                var split = fileText.Replace("\r\n", " ").Replace("\n\r", " ").Replace("\n", " ").Replace("  ", " ").Split(' ');
+                file.Close();
+                return split;
             }
-            // Line breaks and double spaces become single spaces, and each token is an address
-            // line, a hex byte, or "q". Longer runs of spaces still leave empty tokens, which are
-            // skipped later.
-            var split = fileText.Replace("\r\n", " ").Replace("\n\r", " ").Replace("  ", " ").Split(' ');
-            file.Close();
-            return split;
         }
 
         /// <summary>
