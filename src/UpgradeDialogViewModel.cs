@@ -397,7 +397,6 @@ namespace MSP430BSL
                 // line, a hex byte, or "q". Longer runs of spaces still leave empty tokens, which are
                 // skipped later.
                 var split = fileText.Replace("\r\n", " ").Replace("\n\r", " ").Replace("\n", " ").Replace("  ", " ").Split(' ');
-                file.Close();
                 return split;
             }
         }
