@@ -9,7 +9,7 @@ namespace MSP430BSL
         {
             // The command byte goes at index 2, after the start byte and length field, with no
             // other payload.
-            FieldList.Insert(2, new ByteDataField(0x15));
+            FieldList.Insert(PayloadIndex, new ByteDataField(0x15));
         }
     }
 }

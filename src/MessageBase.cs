@@ -59,7 +59,7 @@ namespace MSP430BSL
             }
 
             //calc crc skipping the 3 header bytes and the 2 for the crc
-            _crc.Value = ProtocolHelper.CRC.CrcCcitt16.CalcCRC16(target, sizeof(Int16)+1, (target.Length - MessageOverheadBytes));
+            _crc.Value = ProtocolHelper.CRC.CrcCcitt16.CalcCRC16(target, PayloadIndexBytes, (target.Length - MessageOverheadBytes));
             
             // Steps back over the CRC and repacks only the last field, so the CRC must stay last
             // in FieldList.

@@ -1,5 +1,3 @@
-using ProtocolHelper.DataFieldTypes;
-
 namespace MSP430BSL
 {
     public class MessageQueryBase : MessageBase

@@ -1,5 +1,3 @@
-using System;
-
 namespace MSP430BSL
 {
     /// <summary>

@@ -7,7 +7,7 @@ namespace MSP430BSL
         public ResetMessage()
             : base(0x1C)
         {
-            FieldList.Insert(2, new ByteDataField(0x1C));
+            FieldList.Insert(PayloadIndex, new ByteDataField(0x1C));
         }
     }
 }

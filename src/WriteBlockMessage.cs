@@ -8,16 +8,16 @@ namespace MSP430BSL
 		private readonly ByteArrayDataField _payload;
 
 		public WriteBlockMessage(uint address, byte[] data) :
-			base((byte)0x10)
+			base(0x10)
 		{
 			var addrField = new UInt24DataField(false) { Value = address };
 			_payload = new ByteArrayDataField(data);
 
 			// Inserting at index 2 in reverse order leaves the command byte, then the address,
 			// then the payload.
-			FieldList.Insert(2, _payload);
-			FieldList.Insert(2, addrField);
-			FieldList.Insert(2, new ByteDataField(0x10));
+			FieldList.Insert(PayloadIndex, _payload);
+			FieldList.Insert(PayloadIndex, addrField);
+			FieldList.Insert(PayloadIndex, new ByteDataField(0x10));
 		}
 
 		public bool NeedsWrite()
