@@ -285,7 +285,7 @@ namespace MSP430BSL
                 {
                     // Nodes reporting a version below 787 cannot be switched into the bootloader
                     // from here.
-                    _version = (ushort)modbusTransport.ReadSingleRegister(1, 0x0E00, 3, 200);
+                    _version = (ushort)modbusTransport.ReadSingleRegister(1, (ushort)ModbusRegisterAddresses.Version, 3, 200);
                     if (_version < 787)
                     {
                         MessageBox.Show("This node version (" + _version + ") requires the channel switches " +
@@ -294,10 +294,10 @@ namespace MSP430BSL
                         return false;
                     }
 
-                    response = modbusTransport.WriteSingleRegister(1, 0x0e11, 0x0003);
-                    response = modbusTransport.WriteSingleRegister(1, 0x0e17, 0x6E0C);
-                    response = modbusTransport.WriteSingleRegister(1, 0x0E00, 0xffff);
-                    response = modbusTransport.WriteSingleRegister(1, 0x0E02, 0x0000);
+                    response = modbusTransport.WriteSingleRegister(1, (ushort)ModbusRegisterAddresses.ModbusTimeout, 0x0003);
+                    response = modbusTransport.WriteSingleRegister(1, (ushort)ModbusRegisterAddresses.Page, 0x6E0C);
+                    response = modbusTransport.WriteSingleRegister(1, (ushort)ModbusRegisterAddresses.Version, 0xffff);
+                    response = modbusTransport.WriteSingleRegister(1, (ushort)ModbusRegisterAddresses.RadioUsage, 0x0000);
                     // Gives the node time to restart into the bootloader before the serial port is
                     // used at the bootloader baud rate.
                     Thread.Sleep(5000);                
@@ -362,7 +362,7 @@ namespace MSP430BSL
                 try //a different instance of the port is needed for the reset method to work
                 {
                     // Version 0 means the read failed, and ResetUi then shows no version.
-                    _version = (ushort) modbusTransport.ReadSingleRegister(1, 0x0E00, 3, 500);
+                    _version = (ushort) modbusTransport.ReadSingleRegister(1, (ushort)ModbusRegisterAddresses.Version, 3, 500);
                 }
                 catch
                 {
