@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO.Ports;
 using System.Management;
-using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using Agent.Common.TypeExtensions;
 using Agent.Core.Logging;
 using Agent.Core.Misc;
 using Microsoft.Win32;
-using ProtocolHelper.Exceptions;
 using ProtocolHelper.Serial;
 namespace MSP430BSL
 {
@@ -59,7 +56,7 @@ namespace MSP430BSL
             SendCommand = new RelayCommand(Send_OnClick);
             SendReset = new RelayCommand(Reset_OnClick);
             _mainWindow.SelectedPort.SelectionChanged += PortSelectionChanged;
-            _mainWindow.FileTransferProgress.Visibility = (Visibility)Visibility.Hidden;
+            _mainWindow.FileTransferProgress.Visibility = Visibility.Hidden;
 
             InitComportChangedEvent();
         }
@@ -195,8 +192,7 @@ namespace MSP430BSL
                 // Keeps the text after the last backslash. A path with no backslash gives index 0,
                 // so the whole string is kept.
                 int startIndex = FullPath.LastIndexOf('\\') + 1;
-                var sb = new StringBuilder();
-                FileName = sb.Append(FullPath, startIndex, FullPath.Length - startIndex).ToString();
+                FileName = FullPath.Substring(startIndex);
             }
         }
 
@@ -324,7 +320,7 @@ namespace MSP430BSL
                 if (_worker == null)
                 {
                     _mainWindow.FileTransferProgress.Value = 0;
-                    _mainWindow.FileTransferProgress.Visibility = (Visibility)Visibility.Visible;
+                    _mainWindow.FileTransferProgress.Visibility = Visibility.Visible;
                     _worker = new BackgroundWorker
                     {
                         WorkerReportsProgress = true,
@@ -396,8 +392,7 @@ namespace MSP430BSL
                 // Line breaks and double spaces become single spaces, and each token is an address
                 // line, a hex byte, or "q". Longer runs of spaces still leave empty tokens, which are
                 // skipped later.
-                var split = fileText.Replace("\r\n", " ").Replace("\n\r", " ").Replace("\n", " ").Replace("  ", " ").Split(' ');
-                return split;
+                return fileText.Replace("\r\n", " ").Replace("\n\r", " ").Replace("\n", " ").Replace("  ", " ").Split(' ');
             }
         }
 
@@ -445,8 +440,7 @@ namespace MSP430BSL
                             currentLength += block.Count;
                             block.Clear();
                         }
-                        bool cancel = UpdateProgressOrCancel(worker, (double)currentLength / (double)totalLength);
-                        if (cancel)
+                        if (UpdateProgressOrCancel(worker, (double)currentLength / totalLength))
                         {
                             break;
                         }
