@@ -72,11 +72,11 @@ namespace MSP430BSL
                 Condition = "TargetInstance ISA 'Win32_USBControllerDevice'"
             };
             var watcher = new ManagementEventWatcher(query);
-            watcher.EventArrived += MMewWatcherOnEventArrived;
+            watcher.EventArrived += WatcherOnEventArrived;
             watcher.Start();
         }
 
-        private void MMewWatcherOnEventArrived(object sender, EventArrivedEventArgs eventArrivedEventArgs)
+        private void WatcherOnEventArrived(object sender, EventArrivedEventArgs eventArrivedEventArgs)
         {
             // Raised on a WMI thread, not the UI thread.
             OnPropertyChanged("Ports");
@@ -402,7 +402,7 @@ namespace MSP430BSL
         /// </summary>
         private void SendFile(object sender, DoWorkEventArgs e)
         {
-            var isSuccess = "Result";
+            var result = "Result";
             try
             {
                 var worker = sender as BackgroundWorker;
@@ -423,7 +423,7 @@ namespace MSP430BSL
                     {
                         // "q" ends the file. The last partial block is sent before stopping.
                         SendBlock(block.ToArray(), ref nextAddress);
-                        isSuccess = "Success";
+                        result = "Success";
                         break;
                     }
                     else
@@ -449,10 +449,10 @@ namespace MSP430BSL
             }
             catch (Exception exception)
             {
-                isSuccess = "Update Failed";
+                result = "Update Failed";
                 MessageBox.Show(exception.Message, "Result", MessageBoxButton.OK);
             }
-            _lastOperationResult = isSuccess;
+            _lastOperationResult = result;
             // The reset is sent whether the transfer succeeded, failed or was cancelled.
             ResetDevice();
         }
