@@ -166,6 +166,7 @@ namespace MSP430BSL
 
             bool? dialogResult = openFileDialog.ShowDialog();
             if (dialogResult == true)
+            {
                 try
                 {
                     var extractedDirectoryName = System.IO.Path.GetDirectoryName(openFileDialog.FileName);
@@ -178,8 +179,8 @@ namespace MSP430BSL
                 {
                 }
 
-            if (dialogResult == true)
                 PopulatePath(openFileDialog.FileName);
+            }
             if (regKey != null)
                 regKey.Close();
         }
